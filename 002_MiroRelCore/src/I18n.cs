@@ -53,6 +53,16 @@ namespace MiroRel.Core
             Culture = CultureInfo.GetCultureInfo(Languages.Get(Language).Locale);
         }
 
+        /// <summary>Todos los textos del idioma actual, con el inglés donde falten: los de la página.</summary>
+        public static Dictionary<string, string> Texts()
+        {
+            var all = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (string tag in new[] { Languages.Fallback, Language })
+                if (dicts.TryGetValue(tag, out var d))
+                    foreach (var kv in d) all[kv.Key] = kv.Value;
+            return all;
+        }
+
         /// <summary>El texto de una clave con sus argumentos ({nombre}).</summary>
         public static string T(string key, params (string name, object value)[] args)
         {

@@ -83,6 +83,25 @@ namespace MiroRel.Tests
         }
 
         [Fact]
+        public void TextsFallBackToEnglishThenTheKey()
+        {
+            string dir = FakeServer.Dir();
+            File.WriteAllText(Path.Combine(dir, "es.json"), "{\"a\":\"hola {name}\"}");
+            File.WriteAllText(Path.Combine(dir, "en.json"), "{\"a\":\"hi\",\"b\":\"bye\"}");
+            File.WriteAllText(Path.Combine(dir, "fr.json"), "{oops");
+            I18n.Load(dir);
+            I18n.Use("es");
+            Assert.Equal(new[] { "es", "en" }, I18n.Available);
+            Assert.Equal("hola Ana", I18n.T("a", ("name", "Ana")));
+            Assert.Equal("bye", I18n.T("b"));
+            Assert.Equal("c", I18n.T("c"));
+            Assert.Equal("bye", I18n.Texts()["b"]);
+            I18n.Use("xx");
+            Assert.Equal("en", I18n.Language);
+            FakeServer.UseTexts();
+        }
+
+        [Fact]
         public void GameUrlsMapBackToManifestPaths()
         {
             var policy = new GameUrlPolicy(new Uri("http://127.0.0.1:5099/"));
