@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using MiroRel.Core;
@@ -33,6 +34,7 @@ namespace MiroRel
         private readonly GameFileServer files;
         private CaptionForwarder forwarder;
         private bool smokeStarted;
+        private CancellationTokenSource google;
 
         public bool Playing { get; private set; }
 
@@ -231,7 +233,11 @@ namespace MiroRel
                 case "change_email": return controller.ChangeEmail();
                 case "reset_start": return await controller.ResetStartAsync(JsonExt.Str(m, "email"));
                 case "reset_finish": return await controller.ResetFinishAsync(JsonExt.Str(m, "code"), JsonExt.Str(m, "password"));
-                case "google": return await controller.GoogleAsync();
+                case "google":
+                    google = new CancellationTokenSource();
+                    try { return await controller.GoogleAsync(google.Token); }
+                    finally { google = null; }
+                case "google_cancel": google?.Cancel(); return Ok();
                 case "name_check": return await controller.NameCheckAsync(JsonExt.Str(m, "name"));
                 case "setup": return await controller.SetupAsync(JsonExt.Str(m, "name"), JsonExt.Str(m, "password"));
                 case "me": return await controller.MeAsync();

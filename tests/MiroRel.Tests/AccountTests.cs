@@ -93,5 +93,50 @@ namespace MiroRel.Tests
             Assert.Equal(Texts.UpdateRequired, old["message"]);
             Assert.Equal("no_session", (await c.PlayAsync())["error"]);
         }
+    
+        [Fact]
+        public async Task ResetThenNameStepThenAccountJobs()
+        {
+            var server = SignupServer();
+            var saved = new Dictionary<string, object>();
+            server.Api["/api/launcher/reset/start"] = (b, _) => (200, new Dictionary<string, object> { ["ok"] = true, ["pending"] = "r1" });
+            server.Api["/api/launcher/reset/finish"] = (b, _) => (string)b["pending"] == "r1" && (string)b["password"] == "nueva123"
+                ? (200, new Dictionary<string, object> { ["ok"] = true, ["session"] = "s1", ["account"] = Account("") })
+                : (400, (object)new Dictionary<string, object> { ["ok"] = false, ["error"] = "bad_code" });
+            server.Api["/api/launcher/account/name-check"] = (b, _) => (200, new Dictionary<string, object> { ["ok"] = true, ["available"] = (string)b["name"] != "Taken" });
+            string chosen = "";
+            server.Api["/api/launcher/me"] = (b, _) => (200, new Dictionary<string, object> { ["ok"] = true, ["account"] = Account(chosen) });
+            server.Api["/api/launcher/account/setup"] = (b, _) => { chosen = (string)b["name"]; return (200, new Dictionary<string, object> { ["ok"] = true, ["account"] = Account(chosen) }); };
+            server.Api["/api/launcher/channels"] = (b, _) => (200, new Dictionary<string, object> { ["ok"] = true, ["enabled"] = true, ["current"] = 2L, ["channels"] = new List<object> { 1L, 2L } });
+            server.Api["/api/launcher/account/options/set"] = (b, _) => { saved = b; return (200, new Dictionary<string, object> { ["ok"] = true, ["options"] = b }); };
+            server.Api["/api/launcher/account/options"] = (b, _) => (404, new Dictionary<string, object> { ["ok"] = false, ["error"] = "not_found" });
+            server.Api["/api/launcher/logout"] = (b, _) => (200, new Dictionary<string, object> { ["ok"] = true });
+            string file = Path.Combine(FakeServer.Dir(), "session.bin");
+            var c = new LauncherController(server.Client(), new SessionStore(file));
+
+            Assert.Equal("bad_input", (await c.ResetStartAsync("not-an-email"))["error"]);
+            Assert.True((bool)(await c.ResetStartAsync("ana@example.com"))["ok"]);
+            Assert.True((bool)(await c.ResetFinishAsync("123456", "nueva123"))["ok"]);
+            Assert.True(c.NeedsName);
+            Assert.Equal("name_required", (await c.PlayAsync())["error"]);
+
+            int before = server.Requests.Count;
+            Assert.Equal("invalid", (await c.NameCheckAsync("a!"))["reason"]);
+            Assert.Equal(before, server.Requests.Count);
+            Assert.False((bool)(await c.NameCheckAsync("Taken"))["available"]);
+            Assert.True((bool)(await c.SetupAsync("Ana_1", "x"))["ok"]);
+            Assert.Equal("Ana_1", new SessionStore(file).Load("http://127.0.0.1:5099").Name);
+
+            Assert.Equal(2L, (await c.ChannelsAsync())["current"]);
+            Assert.True((bool)(await c.GameOptionsAsync())["unsupported"]);
+            Assert.Equal("fx_volume", (await c.SetGameOptionsAsync(new Dictionary<string, object> { ["camera_zoom"] = 120L, ["fx_volume"] = 300L }))["option"]);
+            Assert.True((bool)(await c.SetGameOptionsAsync(new Dictionary<string, object> { ["camera_zoom"] = "120", ["other"] = 1L }))["ok"]);
+            Assert.Equal(120L, saved["camera_zoom"]);
+            Assert.False(saved.ContainsKey("other"));
+
+            await c.LogoutAsync();
+            Assert.False(File.Exists(file));
+            Assert.Equal("no_session", (await c.MeAsync())["error"]);
+        }
     }
 }
