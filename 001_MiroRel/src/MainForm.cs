@@ -35,6 +35,11 @@ namespace MiroRel
         private CaptionForwarder forwarder;
         private bool smokeStarted;
         private CancellationTokenSource google;
+        private bool updating;
+        private UpdateOutcome lastUpdate;
+        private TierFallback fallback;
+        private string updateFailed;
+        private bool filtering;
 
         public bool Playing { get; private set; }
 
@@ -70,6 +75,30 @@ namespace MiroRel
             fetcher = new HttpFileFetcher(api.UserAgent);
             updater = new Updater(api, fetcher, cache, paths.UpdateDir, LauncherConfig.LauncherVersion) { Tier = settings.Quality, Continuing = config.Updated };
             files = new GameFileServer(cache, cache.LoadCurrent(), new GameUrlPolicy(config.Server));
+            ReadUpdateSteps();
+        }
+
+        /// <summary>update.json: la actualización del launcher que se estaba instalando. Con --updated se sigue con
+        /// el juego (paso 2 de 2); con --update-failed esa versión no se vuelve a intentar sola.</summary>
+        private void ReadUpdateSteps()
+        {
+            if (!config.Updated && !config.UpdateFailed) return;
+            try
+            {
+                var steps = File.Exists(paths.UpdateStepsFile) ? Json.TryParseObject(File.ReadAllText(paths.UpdateStepsFile)) : null;
+                string version = JsonExt.Str(steps, "version");
+                Log.Info("update.json: " + (config.Updated ? "el launcher se actualizó" : "falló la instalación de la " + version));
+                if (config.UpdateFailed && version != null)
+                {
+                    updater.SkipVersion = version;
+                    updateFailed = version;
+                }
+                File.Delete(paths.UpdateStepsFile);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                Log.Warn("update.json no se pudo leer: " + ex.Message);
+            }
         }
 
         protected override async void OnLoad(EventArgs e)
@@ -93,6 +122,8 @@ namespace MiroRel
             core.Settings.IsStatusBarEnabled = false;
             core.Settings.IsNonClientRegionSupportEnabled = true;
             core.WebMessageReceived += OnWebMessage;
+            core.NavigationStarting += (o, a) => files.DocumentStarted(true);
+            core.WebResourceRequested += OnWebResourceRequested;
             IntPtr child = Native.FirstChild(web.Handle);
             if (child != IntPtr.Zero) forwarder = new CaptionForwarder(this, child);
             core.Navigate(new Uri(Path.Combine(uiDir, "index.html")).AbsoluteUri);
@@ -197,10 +228,10 @@ namespace MiroRel
                 result = new Dictionary<string, object> { ["ok"] = false, ["error"] = "internal", ["message"] = Texts.Generic };
             }
             if (msg.ContainsKey("id")) Post(new Dictionary<string, object> { ["id"] = msg["id"], ["result"] = result });
-            if (cmd == "init" && config.SmokeDir != null && !smokeStarted)
+            if (cmd == "update" && config.SmokeDir != null && !smokeStarted)
             {
                 await Task.Delay(1500);
-                await SmokeAsync(true, null);
+                await SmokeAsync(lastUpdate != null && lastUpdate.Kind != UpdateKind.Failed, lastUpdate?.Message);
             }
         }
 
@@ -245,6 +276,36 @@ namespace MiroRel
                 case "options": return await controller.GameOptionsAsync();
                 case "options_set": return await controller.SetGameOptionsAsync(JsonExt.Obj(m, "options"));
                 case "logout": return await controller.LogoutAsync();
+
+                case "update": return await UpdateAsync(p => updater.RunAsync(p, default(CancellationToken)));
+                case "repair": return await UpdateAsync(p => updater.RepairAsync(p, default(CancellationToken)));
+                case "tier":
+                    string tier = Tiers.OrStandard(JsonExt.Str(m, "tier"));
+                    var switched = await UpdateAsync(p => updater.SwitchTierAsync(tier, p, default(CancellationToken)));
+                    if (lastUpdate != null && lastUpdate.Kind != UpdateKind.Failed && lastUpdate.Tier == tier)
+                    {
+                        updater.Tier = settings.Quality = tier;
+                        settings.Save();
+                    }
+                    return switched;
+                case "check": return Props(await updater.CheckAsync(default(CancellationToken)));
+                case "tiers":
+                    return updater.TierStatuses().Select(t => (object)new Dictionary<string, object>
+                    {
+                        ["id"] = t.Id, ["name"] = Tiers.Name(t.Id), ["available"] = t.Available, ["installed"] = t.Installed,
+                        ["size"] = Format.Bytes(t.Total), ["missing"] = t.Missing > 0 ? Format.Bytes(t.Missing) : null, ["chosen"] = t.Id == updater.Tier
+                    }).ToList();
+                case "clear_cache":
+                    if (updating || Playing) return Busy();
+                    long freed = cache.Clear();
+                    files.Use(null);
+                    return new Dictionary<string, object> { ["ok"] = true, ["freed"] = Format.Bytes(freed) };
+                case "music":
+                    settings.MusicLast = JsonExt.Str(m, "track");
+                    settings.Save();
+                    return Ok();
+                case "play": return await PlayAsync(m);
+                case "game_failed": return await GameFailedAsync(JsonExt.Str(m, "reason"));
             }
             Log.Warn("orden desconocida de la página: " + cmd);
             return new Dictionary<string, object> { ["ok"] = false, ["error"] = "unknown", ["message"] = Texts.Generic };
@@ -260,8 +321,121 @@ namespace MiroRel
                     { ["tag"] = t, ["name"] = Languages.Get(t).Name, ["flag"] = Languages.Get(t).Flag }).ToList(),
                 ["texts"] = I18n.Texts(),
                 ["google"] = config.GoogleEnabled,
+                ["update_failed"] = updateFailed,
+                ["fallback"] = Props(fallback),
+                ["update"] = Props(lastUpdate),
                 ["settings"] = new Dictionary<string, object> { ["quality"] = settings.Quality, ["music_last"] = settings.MusicLast }
             };
+        }
+
+        // ================================================================= el juego ====
+
+        private Dictionary<string, object> Busy()
+        {
+            return new Dictionary<string, object> { ["ok"] = false, ["error"] = "busy", ["message"] = I18n.T("ui.busy") };
+        }
+
+        /// <summary>Un objeto del núcleo (el resultado de una actualización) como diccionario para la página.</summary>
+        private static Dictionary<string, object> Props(object o)
+        {
+            return o?.GetType().GetProperties().ToDictionary(p => p.Name, p =>
+                p.PropertyType == typeof(TierFallback) ? Props(p.GetValue(o)) : p.GetValue(o));
+        }
+
+        /// <summary>Actualizar, reparar o cambiar de calidad, una cosa a la vez, con el progreso para la página. Si
+        /// hay un launcher nuevo listo, se instala y el launcher se cierra.</summary>
+        private async Task<object> UpdateAsync(Func<IProgress<UpdateProgress>, Task<UpdateOutcome>> run)
+        {
+            if (updating || Playing) return Busy();
+            updating = true;
+            try
+            {
+                var progress = new Progress<UpdateProgress>(p =>
+                {
+                    var e = Props(p);
+                    e["event"] = "progress";
+                    Post(e);
+                });
+                lastUpdate = await run(progress);
+            }
+            finally
+            {
+                updating = false;
+            }
+            Log.Info("actualización: " + lastUpdate.Kind + (lastUpdate.Message != null ? " (" + lastUpdate.Message + ")" : ""));
+            files.Use(cache.LoadCurrent());
+            if (lastUpdate.Kind == UpdateKind.SelfUpdateReady && config.SmokeDir == null) BeginInvoke((Action)InstallLauncher);
+            return Props(lastUpdate);
+        }
+
+        /// <summary>Deja update.json y arranca el instalador del launcher nuevo, que lo vuelve a abrir.</summary>
+        private void InstallLauncher()
+        {
+            try
+            {
+                File.WriteAllText(paths.UpdateStepsFile, Json.Serialize(new Dictionary<string, object>
+                { ["version"] = lastUpdate.NewVersion, ["steps"] = lastUpdate.Steps }));
+                System.Diagnostics.Process.Start(Updater.InstallerStartInfo(lastUpdate.InstallerPath, lastUpdate.Steps));
+                Log.Info("autoactualización: se instala la " + lastUpdate.NewVersion + " y el launcher se cierra");
+                Close();
+            }
+            catch (Exception ex)
+            {
+                Log.Error("autoactualización: el instalador no arrancó", ex);
+                Post(new Dictionary<string, object> { ["event"] = "toast", ["message"] = I18n.T("native.update_prepare") });
+            }
+        }
+
+        /// <summary>Jugar: el ticket del servidor y la build actual, en esta misma ventana, con sus archivos
+        /// servidos desde la caché.</summary>
+        private async Task<object> PlayAsync(Dictionary<string, object> m)
+        {
+            if (updating) return Busy();
+            if (lastUpdate != null && lastUpdate.LauncherTooOld)
+                return new Dictionary<string, object> { ["ok"] = false, ["error"] = "too_old", ["message"] = lastUpdate.Message };
+            InstalledBuild build = cache.LoadCurrent();
+            if (!cache.IsComplete(build))
+                return new Dictionary<string, object> { ["ok"] = false, ["error"] = "no_game", ["message"] = I18n.T("ui.no_game") };
+            var ticket = await controller.PlayAsync();
+            if (!JsonExt.Bool(ticket, "ok", false)) return ticket;
+
+            CoreWebView2 core = web.CoreWebView2;
+            files.Use(build);
+            if (!filtering)
+            {
+                core.AddWebResourceRequestedFilter(new Uri(config.Server, "/play/") + "*", CoreWebView2WebResourceContext.All);
+                filtering = true;
+            }
+            string loading = LoadingScreen.Script(uiDir);
+            if (loading != null) await core.AddScriptToExecuteOnDocumentCreatedAsync(loading);
+            string music = LauncherMusic.Script(LauncherMusic.Value(JsonExt.Str(m, "track"), JsonExt.Long(m, "position_ms", -1000) / 1000.0,
+                JsonExt.Long(m, "length_ms", 0) / 1000.0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), Guid.NewGuid().ToString("N"));
+            if (music != null) await core.AddScriptToExecuteOnDocumentCreatedAsync(music);
+            Playing = true;
+            string url = new Uri(new Uri(build.Base), "index.html").AbsoluteUri + "?token=" + Uri.EscapeDataString((string)ticket["token"])
+                + "&name=" + Uri.EscapeDataString((string)ticket["name"]) + "&lang=" + Languages.Get(I18n.Language).Game;
+            Log.Info("a jugar: build " + GameCache.Short(build.Build) + " (" + build.Tier + ")");
+            core.Navigate(url);
+            return ticket;
+        }
+
+        private void OnWebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+        {
+            CachedResponse r = files.TryServe(e.Request.Method, e.Request.Uri);
+            if (r != null) e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(r.Body, 200, "OK", r.Headers);
+        }
+
+        /// <summary>El juego no arrancó con una calidad alta: se vuelve a la estándar y la página dice por qué.</summary>
+        private async Task<object> GameFailedAsync(string reason)
+        {
+            InstalledBuild failed = cache.LoadCurrent();
+            Log.Warn("el juego falló (" + reason + ") con la build " + GameCache.Short(failed?.Build) + " (" + failed?.Tier + ")");
+            if (failed == null || Tiers.IsStandard(failed.Tier)) return Ok();
+            Playing = false;
+            var outcome = await UpdateAsync(p => updater.FallBackAsync(failed, reason, p, default(CancellationToken)));
+            fallback = lastUpdate.TierFallback;
+            web.CoreWebView2.Navigate(new Uri(Path.Combine(uiDir, "index.html")).AbsoluteUri);
+            return outcome;
         }
 
         // ===================================================================== smoke ====
@@ -270,7 +444,8 @@ namespace MiroRel
         private async Task SmokeAsync(bool ok, string why)
         {
             smokeStarted = true;
-            var result = new Dictionary<string, object> { ["ok"] = ok, ["page"] = ok, ["version"] = LauncherConfig.LauncherVersion, ["language"] = I18n.Language };
+            var result = new Dictionary<string, object> { ["ok"] = ok, ["page"] = lastUpdate != null || ok, ["update"] = Props(lastUpdate),
+                ["version"] = LauncherConfig.LauncherVersion, ["language"] = I18n.Language };
             if (why != null) result["error"] = why;
             try
             {

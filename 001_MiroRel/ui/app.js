@@ -107,6 +107,7 @@ function showHome(r) {
     body.appendChild(tr);
   });
   show('home');
+  $('#play').disabled = false;
   call('channels').then(function (c) {
     $('#channels').textContent = !c.ok ? c.message : !c.enabled ? t('ui.channels_off')
       : t('ui.channels') + ' ' + c.channels.map(function (ch) { return (ch.id === c.current ? '▶ ' : '') + ch.name; }).join(' · ');
@@ -160,6 +161,7 @@ window.onStart = function () {
   });
   $('#google').hidden = !info.google;
   restore();
+  startUpdate();
 };
 
 $('#retry').onclick = restore;
@@ -216,7 +218,100 @@ $('#options-save').onclick = function () {
     toast(t('ui.saved'), 'info');
   });
 };
-document.querySelectorAll('.logout').forEach(function (b) { b.onclick = function () { call('logout').then(function () { account = null; show('login'); }); }; });
+document.querySelectorAll('.logout').forEach(function (b) { b.onclick = function () { call('logout').then(function () { account = null; $('#play').disabled = true; show('login'); }); }; });
+
+// ======================================================================== el juego ====
+
+function mb(n) { return (n / 1048576).toFixed(1) + ' MB'; }
+
+window.onHostEvent = function (e) {
+  if (e.event === 'toast') return toast(e.message);
+  if (e.event !== 'progress') return;
+  var bar = $('#game-progress');
+  bar.hidden = e.Phase === 'done';
+  bar.value = e.Total ? e.Done / e.Total : 0;
+  var text = t('ui.phase_' + e.Phase, { version: e.Version || '' });
+  if (e.FileCount) text += ' · ' + t('ui.file_of', { n: e.FileIndex, count: e.FileCount });
+  if (e.Total && e.Phase !== 'done') text += ' · ' + mb(e.Done) + ' / ' + mb(e.Total);
+  if (e.Steps === 2) text += ' · ' + t('ui.step_of', { n: e.Step, count: 2 });
+  $('#game-status').textContent = text;
+};
+
+// El resultado de actualizar, reparar o cambiar de calidad.
+function outcome(o) {
+  if (o.ok === false) return failed(o);
+  $('#game-progress').hidden = true;
+  var text = o.Kind === 'Failed' ? o.Message : t('ui.kind_' + o.Kind, { version: o.NewVersion || '', build: (o.Build || '').slice(0, 8), game: o.GameVersion || '' });
+  if (o.Kind === 'Failed' && o.HasInstalledBuild && !o.LauncherTooOld) text += ' ' + t('ui.plays_cached');
+  if (o.Checked) text += ' ' + t('ui.repaired', { checked: o.Checked, repaired: o.Repaired });
+  if (o.SkippedVersion) text += ' ' + t('ui.update_skipped', { version: o.SkippedVersion });
+  if (o.TierUnavailable) text += ' ' + t('native.quality_unavailable', { tier: o.TierUnavailable });
+  if (o.TierFallback) text += ' ' + t('ui.fallback', { tier: o.TierFallback.Tier, reason: o.TierFallback.Reason });
+  $('#game-status').textContent = text;
+  if (o.Kind === 'Failed') toast(o.Message);
+  tiers();
+}
+
+function tiers() {
+  call('tiers').then(function (list) {
+    var sel = $('#tier');
+    sel.innerHTML = '';
+    list.forEach(function (x) {
+      var state = !x.available ? t('ui.tier_off') : x.installed ? t('ui.tier_installed', { size: x.size }) : t('ui.tier_missing', { size: x.missing || x.size });
+      var o = new Option(x.name + ' (' + state + ')', x.id);
+      o.disabled = !x.available && !x.installed;
+      sel.add(o);
+      if (x.chosen) sel.value = x.id;
+    });
+  });
+}
+
+function busy(p) {
+  document.querySelectorAll('.gamebar button:not(#music-toggle):not(#play)').forEach(function (b) { b.dataset.was = b.disabled; b.disabled = true; });
+  return p.then(function (r) {
+    document.querySelectorAll('.gamebar button:not(#music-toggle):not(#play)').forEach(function (b) { b.disabled = b.dataset.was === 'true'; });
+    return r;
+  });
+}
+
+$('#update').onclick = function () { busy(call('update')).then(outcome); };
+$('#repair').onclick = function () { busy(call('repair')).then(outcome); };
+$('#tier').onchange = function () { busy(call('tier', { tier: $('#tier').value })).then(outcome); };
+$('#check').onclick = function () {
+  call('check').then(function (c) {
+    if (!c.Ok) return toast(c.Message);
+    var text = c.GameUpdate ? t('ui.check_game', { files: c.DownloadFiles, size: mb(c.DownloadBytes) }) : t('ui.check_none');
+    if (c.LauncherUpdate) text += ' ' + t('ui.check_launcher', { version: c.LauncherVersion });
+    if (c.LauncherTooOld) text += ' ' + t('native.update_required');
+    $('#game-status').textContent = text;
+  });
+};
+$('#clear').onclick = function () {
+  call('clear_cache').then(function (r) { if (!failed(r)) { $('#game-status').textContent = t('ui.cleared', { size: r.freed }); tiers(); } });
+};
+
+var audio = $('#audio');
+function track(id) { audio.src = 'music/' + id + '.wav'; }
+$('#track').onchange = function () { track($('#track').value); audio.play(); call('music', { track: $('#track').value }); };
+$('#music-toggle').onclick = function () { if (audio.paused) audio.play(); else audio.pause(); };
+$('#play').onclick = function () {
+  var playing = !audio.paused;
+  busy(call('play', {
+    track: playing ? $('#track').value : null,
+    position_ms: Math.round(audio.currentTime * 1000), length_ms: Math.round((audio.duration || 0) * 1000)
+  })).then(failed);
+};
+
+// La actualización al arrancar, una vez que la página está lista.
+function startUpdate() {
+  var u = info.update;
+  if (info.update_failed) toast(t('ui.update_failed', { version: info.update_failed }));
+  if (info.fallback) toast(t('ui.fallback', { tier: info.fallback.Tier, reason: info.fallback.Reason }));
+  if (info.settings.music_last) $('#track').value = info.settings.music_last;
+  track($('#track').value);
+  if (u) return outcome(u);
+  busy(call('update')).then(outcome);
+}
 
 show('start');
 call('init').then(function (r) { apply(r); if (window.onStart) window.onStart(); });

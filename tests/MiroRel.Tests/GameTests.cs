@@ -155,6 +155,50 @@ namespace MiroRel.Tests
             Assert.Null(files.TryServe("GET", "http://127.0.0.1:5099/play/missing.js"));
         }
 
+        [Fact]
+        public async Task FailedHighQualityFallsBackToStandardUntilChosenAgain()
+        {
+            string ultra = Publish("u1", "/play/ultra/", "/launcher/manifest-ultra.json", Game("ultra"));
+            Publish("b1", "/play/", "/launcher/manifest.json", Game("v1"), tiers: new Dictionary<string, object>
+            { ["ultra"] = new Dictionary<string, object> { ["manifest"] = "/launcher/manifest-ultra.json", ["build"] = ultra } });
+            updater.Tier = "ultra";
+            Assert.Equal("ultra", (await updater.RunAsync(null, CancellationToken.None)).Tier);
+
+            var back = await updater.FallBackAsync(cache.LoadCurrent(), "WebGL Memory!", null, CancellationToken.None);
+            Assert.Equal(UpdateKind.GameUpdated, back.Kind);
+            Assert.Equal(("standard", "ultra", "error"), (cache.LoadCurrent().Tier, cache.LoadCurrent().Fallback.Tier, cache.LoadCurrent().Fallback.Reason));
+
+            var again = await updater.RunAsync(null, CancellationToken.None);
+            Assert.Equal(("standard", "u1"), (again.Tier, again.TierFallback.Build));
+            Assert.NotNull((await updater.CheckAsync(CancellationToken.None)).TierFallback);
+            Assert.Equal("ultra", (await updater.SwitchTierAsync("ultra", null, CancellationToken.None)).Tier);
+        }
+
+        [Fact]
+        public async Task TooOldLauncherCannotUpdateAndCheckSaysWhatWouldDownload()
+        {
+            Publish("b1", "/play/", "/launcher/manifest.json", Game("v1"), launcher: new Dictionary<string, object> { ["min_version"] = "1.0.5" });
+            var check = await updater.CheckAsync(CancellationToken.None);
+            Assert.True(check.GameUpdate && check.LauncherTooOld);
+            Assert.Equal(3, check.DownloadFiles);
+            var run = await updater.RunAsync(null, CancellationToken.None);
+            Assert.Equal(("too_old", "1.0.5"), (run.FailureKind, run.RequiredVersion));
+            Assert.Equal("too_old", (await updater.RepairAsync(null, CancellationToken.None)).FailureKind);
+            Assert.Null(cache.LoadCurrent());
+        }
+
+        [Fact]
+        public async Task ClearingTheCacheFreesItsBytes()
+        {
+            Publish("b1", "/play/", "/launcher/manifest.json", Game("v1"));
+            await updater.RunAsync(null, CancellationToken.None);
+            long size = cache.SizeOnDisk();
+            Assert.True(size > 0);
+            Assert.Equal(size, cache.Clear());
+            Assert.Null(cache.LoadCurrent());
+            Assert.False(updater.TierStatuses().Single(t => t.Id == "standard").Installed);
+        }
+
         private sealed class SyncProgressList : System.IProgress<UpdateProgress>
         {
             private readonly List<UpdateProgress> list;
