@@ -69,7 +69,7 @@ namespace MiroRel
             api = new ApiClient(config.Server, LauncherConfig.LauncherVersion) { Language = I18n.Language };
             Func<IGoogleSignIn> google = null;
             if (config.GoogleEnabled)
-                google = () => new GoogleSignIn(new GoogleOptions { ClientId = config.GoogleClientId, ClientSecret = config.GoogleClientSecret });
+                google = () => new GoogleSignIn(config.GoogleOptions());
             controller = new LauncherController(api, new SessionStore(paths.SessionFile), google, Native.OpenExternal);
             cache = new GameCache(paths.GameDir);
             fetcher = new HttpFileFetcher(api.UserAgent);

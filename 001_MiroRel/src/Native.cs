@@ -50,12 +50,15 @@ namespace MiroRel
             return MessageBox.Show(owner, text, "Buddy Rush Adventure", buttons, icon, def);
         }
 
-        /// <summary>Abre una dirección en el navegador del sistema.</summary>
+        /// <summary>Abre una dirección en el navegador del sistema (fuera de Windows, $BROWSER o xdg-open).</summary>
         public static void OpenExternal(string url)
         {
             try
             {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("BROWSER") ?? "xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+                else
+                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

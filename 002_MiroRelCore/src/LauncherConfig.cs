@@ -10,7 +10,7 @@ namespace MiroRel.Core
     // Prioridad, de menor a mayor:  appsettings.json  <  argumentos de la línea de comandos.
     //
     //   * appsettings.json — la ruta de los datos, el Client ID de Google y, opcionalmente,
-    //     un "server_url". Se busca en la carpeta que se pasa a Load.
+    //     un "server_url" y los puntos de entrada de Google. Se busca en la carpeta que se pasa a Load.
     //
     //   * argumentos     — --server=URL solo acepta direcciones locales, para las pruebas.
     //     (--data-dir, --lang, --quiet y --offscreen siguen funcionando para las pruebas.)
@@ -41,6 +41,9 @@ namespace MiroRel.Core
         public string GoogleClientId     { get; private set; } = "";
         public string GoogleClientSecret { get; private set; } = "";
         public bool GoogleEnabled => !string.IsNullOrWhiteSpace(GoogleClientId);
+        // Vacíos: los de Google, como los tiene GoogleOptions.
+        public string GoogleAuthEndpoint  { get; private set; } = "";
+        public string GoogleTokenEndpoint { get; private set; } = "";
 
         public bool IsLocalServer => IsLoopback(Server);
 
@@ -115,6 +118,17 @@ namespace MiroRel.Core
             }
             GoogleClientId     = (JsonExt.Str(d, "google_client_id", null) ?? "").Trim();
             GoogleClientSecret = (JsonExt.Str(d, "google_client_secret", null) ?? "").Trim();
+            GoogleAuthEndpoint  = (JsonExt.Str(d, "google_auth_endpoint", null) ?? "").Trim();
+            GoogleTokenEndpoint = (JsonExt.Str(d, "google_token_endpoint", null) ?? "").Trim();
+        }
+
+        /// <summary>Las opciones de GoogleSignIn: el client id y, si se dieron, los puntos de entrada propios.</summary>
+        public GoogleOptions GoogleOptions()
+        {
+            var o = new GoogleOptions { ClientId = GoogleClientId, ClientSecret = GoogleClientSecret };
+            if (GoogleAuthEndpoint != "") o.AuthEndpoint = GoogleAuthEndpoint;
+            if (GoogleTokenEndpoint != "") o.TokenEndpoint = GoogleTokenEndpoint;
+            return o;
         }
 
         private void ApplyArgs(string[] args)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -42,7 +43,9 @@ namespace MiroRel.Tests
             if (Down) throw new HttpRequestException("no route to host");
             if (req.Method == HttpMethod.Post && Api.TryGetValue(path, out var route))
             {
-                var body = Json.ParseObject(await req.Content.ReadAsStringAsync());
+                string text = await req.Content.ReadAsStringAsync();
+                var body = text.StartsWith("{") ? Json.ParseObject(text)
+                    : LoopbackRedirectListener.ParseQuery(text).ToDictionary(kv => kv.Key, kv => (object)kv.Value);
                 var (status, reply) = route(body, req.Headers.Authorization?.Parameter);
                 return new HttpResponseMessage((HttpStatusCode)status)
                 { Content = new StringContent(reply as string ?? Json.Serialize(reply), Encoding.UTF8, "application/json") };
