@@ -143,6 +143,7 @@ function restore() {
   call('restore').then(function (r) {
     if (r.ok) return entered(r);
     if (r.error === 'network' || r.error === 'update_required') {
+      $('#offline-title').textContent = t(r.error === 'network' ? 'ui.offline' : 'ui.update_title');
       $('#offline-text').textContent = r.message + (r.email_hint ? ' (' + r.email_hint + ')' : '');
       return show('offline');
     }
