@@ -27,8 +27,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2WebResourceContext { All }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted }
-
     public class CoreWebView2EnvironmentOptions
     {
         public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null, string language = null,
@@ -84,28 +82,19 @@ namespace Microsoft.Web.WebView2.Core
         public bool AreDevToolsEnabled { get; set; } = true;
         public bool AreDefaultContextMenusEnabled { get; set; } = true;
         public bool IsStatusBarEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
-        public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
         public bool IsNonClientRegionSupportEnabled { get; set; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        internal CoreWebView2WebMessageReceivedEventArgs(string json, string source) { WebMessageAsJson = json; Source = source; }
+        internal CoreWebView2WebMessageReceivedEventArgs(string json) { WebMessageAsJson = json; }
         public string WebMessageAsJson { get; }
-        public string Source { get; }
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
         public string Uri { get; internal set; }
         public bool Cancel { get; set; }
-    }
-
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        public bool IsSuccess { get; internal set; }
-        public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
     }
 
     public class CoreWebView2Deferral
@@ -167,11 +156,9 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Environment Environment { get; }
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
-        public string Source { get; private set; } = "about:blank";
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
-        public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
 
         public void Navigate(string uri)
@@ -179,7 +166,6 @@ namespace Microsoft.Web.WebView2.Core
             var args = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, args);
             if (args.Cancel) return;
-            Source = uri;
             var _ = cdp.SendAsync("Page.navigate", new Dictionary<string, object> { ["url"] = uri });
         }
 
@@ -188,16 +174,9 @@ namespace Microsoft.Web.WebView2.Core
             var _ = Evaluate("window.chrome&&chrome.webview&&chrome.webview.__dispatch(" + webMessageAsJson + ")");
         }
 
-        public async Task<string> ExecuteScriptAsync(string javaScript)
-        {
-            var r = await Evaluate(javaScript);
-            var res = r.TryGetValue("result", out object o) ? o as Dictionary<string, object> : null;
-            return res != null && res.TryGetValue("value", out object v) ? DevTools.Serializer.Serialize(v) : "null";
-        }
-
         private Task<Dictionary<string, object>> Evaluate(string expression)
         {
-            return cdp.SendAsync("Runtime.evaluate", new Dictionary<string, object> { ["expression"] = expression, ["returnByValue"] = true });
+            return cdp.SendAsync("Runtime.evaluate", new Dictionary<string, object> { ["expression"] = expression });
         }
 
         public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
@@ -234,17 +213,10 @@ namespace Microsoft.Web.WebView2.Core
             {
                 case "Runtime.bindingCalled":
                     if ((string)p["name"] == "__webview2Post")
-                        ui.Post(_ => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs((string)p["payload"], Source)), null);
-                    break;
-                case "Page.frameNavigated":
-                    var frame = (Dictionary<string, object>)p["frame"];
-                    if (!frame.ContainsKey("parentId")) Source = (string)frame["url"];
+                        ui.Post(_ => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs((string)p["payload"])), null);
                     break;
                 case "Page.frameRequestedNavigation":
                     ui.Post(_ => NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs { Uri = (string)p["url"] }), null);
-                    break;
-                case "Page.loadEventFired":
-                    ui.Post(_ => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = true }), null);
                     break;
                 case "Fetch.requestPaused":
                     ui.Post(_ => { var t = OnRequestAsync(p); }, null);
@@ -372,8 +344,6 @@ namespace Microsoft.Web.WebView2.WinForms
         private DevTools cdp;
 
         public CoreWebView2 CoreWebView2 { get; private set; }
-
-        public Color DefaultBackgroundColor { get; set; } = Color.White;
 
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
