@@ -80,13 +80,17 @@ static class Server
             string dir = Path.Combine(game, tier);
             if (!Directory.Exists(dir)) continue;
             string url = tier == "standard" ? "/play/" : "/play/" + tier + "/";
+            // A quality's folder holds only what differs from the standard one; the rest is the standard file.
+            var found = new SortedDictionary<string, string>(StringComparer.Ordinal);
+            foreach (string d in tier == "standard" ? new[] { dir } : new[] { Path.Combine(game, "standard"), dir })
+                foreach (string f in Directory.GetFiles(d, "*", SearchOption.AllDirectories))
+                    found[f.Substring(d.Length + 1).Replace('\\', '/')] = f;
             var files = new List<object>();
-            foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+            foreach (var kv in found)
             {
-                string rel = f.Substring(dir.Length + 1).Replace('\\', '/');
-                byte[] data = File.ReadAllBytes(f);
-                Files[url + rel] = data;
-                files.Add(new Dictionary<string, object> { ["path"] = rel, ["size"] = data.Length, ["sha256"] = Sha(data) });
+                byte[] data = File.ReadAllBytes(kv.Value);
+                Files[url + kv.Key] = data;
+                files.Add(new Dictionary<string, object> { ["path"] = kv.Key, ["size"] = data.Length, ["sha256"] = Sha(data) });
             }
             string build = Sha(Encoding.UTF8.GetBytes(Js.Serialize(files))).Substring(0, 16);
             var m = new Dictionary<string, object> { ["build"] = build, ["base"] = url, ["version"] = "2.0." + files.Count, ["files"] = files };
