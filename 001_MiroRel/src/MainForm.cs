@@ -348,10 +348,13 @@ namespace MiroRel
         {
             if (updating || Playing) return Busy();
             updating = true;
+            bool finished = false;
             try
             {
+                // Progress<T> encola cada aviso; uno que llega después del resultado no debe taparlo.
                 var progress = new Progress<UpdateProgress>(p =>
                 {
+                    if (finished) return;
                     var e = Props(p);
                     e["event"] = "progress";
                     Post(e);
@@ -361,6 +364,7 @@ namespace MiroRel
             finally
             {
                 updating = false;
+                finished = true;
             }
             Log.Info("actualización: " + lastUpdate.Kind + (lastUpdate.Message != null ? " (" + lastUpdate.Message + ")" : ""));
             files.Use(cache.LoadCurrent());
