@@ -1,6 +1,7 @@
 // Stand-in for the Microsoft.Web.WebView2 package (Core and WinForms) where the Edge WebView2 runtime does not
 // exist: only the members MainForm calls, with the real names and signatures. The page is rendered by Debian's
-// chromium, started headless and driven through the DevTools protocol. WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS
+// chromium in an app window (no frame, tabs or address bar) kept over the control's screen bounds, minimized while
+// the form is minimized or hidden, and driven through the DevTools protocol. WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS
 // (e.g. --remote-debugging-port=9222) is passed on as the real runtime does.
 using System;
 using System.Collections.Concurrent;
@@ -137,6 +138,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly DevTools cdp;
         private readonly SynchronizationContext ui;
         private readonly List<string> filters = new List<string>();
+        private object windowId;
 
         internal CoreWebView2(CoreWebView2Environment env, DevTools cdp, SynchronizationContext ui)
         {
@@ -152,6 +154,7 @@ namespace Microsoft.Web.WebView2.Core
             await cdp.SendAsync("Runtime.enable");
             await cdp.SendAsync("Runtime.addBinding", new Dictionary<string, object> { ["name"] = "__webview2Post" });
             await AddScriptToExecuteOnDocumentCreatedAsync(Bridge);
+            windowId = (await cdp.SendAsync("Browser.getWindowForTarget"))["windowId"];
         }
 
         public CoreWebView2Environment Environment { get; }
@@ -200,11 +203,12 @@ namespace Microsoft.Web.WebView2.Core
             { ["patterns"] = filters.Select(f => (object)new Dictionary<string, object> { ["urlPattern"] = f, ["requestStage"] = "Request" }).ToList() });
         }
 
-        internal void Resize(Size size)
+        internal void Place(Rectangle r, bool hidden)
         {
-            if (size.Width <= 0 || size.Height <= 0) return;
-            var _ = cdp.SendAsync("Emulation.setDeviceMetricsOverride", new Dictionary<string, object>
-            { ["width"] = size.Width, ["height"] = size.Height, ["deviceScaleFactor"] = 1, ["mobile"] = false });
+            if (r.Width <= 0 || r.Height <= 0) return;
+            var _ = cdp.SendAsync("Browser.setWindowBounds", new Dictionary<string, object> { ["windowId"] = windowId,
+                ["bounds"] = hidden ? new Dictionary<string, object> { ["windowState"] = "minimized" } : new Dictionary<string, object>
+                { ["windowState"] = "normal", ["left"] = r.Left, ["top"] = r.Top, ["width"] = r.Width, ["height"] = r.Height } });
         }
 
         private void OnEvent(string method, Dictionary<string, object> p)
@@ -264,13 +268,17 @@ namespace Microsoft.Web.WebView2.Core
 
         public event Action<string, Dictionary<string, object>> Event;
 
-        public static async Task<DevTools> StartAsync(CoreWebView2Environment env, Size size)
+        public static async Task<DevTools> StartAsync(CoreWebView2Environment env, Rectangle r)
         {
-            Directory.CreateDirectory(env.UserDataFolder);
+            // No translate bar over the page, as in the real control.
+            string prefs = Path.Combine(env.UserDataFolder, "Default", "Preferences");
+            Directory.CreateDirectory(Path.GetDirectoryName(prefs));
+            if (!File.Exists(prefs)) File.WriteAllText(prefs, "{\"translate\":{\"enabled\":false}}");
             var psi = new ProcessStartInfo(env.Browser,
-                "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync"
-                + " --remote-debugging-port=0 --window-size=" + Math.Max(size.Width, 100) + "," + Math.Max(size.Height, 100)
-                + " \"--user-data-dir=" + env.UserDataFolder + "\" " + env.Arguments + " about:blank")
+                "--test-type --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync"
+                + " --remote-debugging-port=0 --window-position=" + r.Left + "," + r.Top
+                + " --window-size=" + Math.Max(r.Width, 100) + "," + Math.Max(r.Height, 100)
+                + " \"--user-data-dir=" + env.UserDataFolder + "\" " + env.Arguments + " --app=data:text/html,")
             { UseShellExecute = false, RedirectStandardError = true };
             var d = new DevTools { browser = Process.Start(psi) };
             AppDomain.CurrentDomain.ProcessExit += (s, e) => d.Dispose();
@@ -350,17 +358,32 @@ namespace Microsoft.Web.WebView2.WinForms
             if (CoreWebView2 != null) return;
             environment = environment ?? await CoreWebView2Environment.CreateAsync();
             var ui = SynchronizationContext.Current;
-            cdp = await DevTools.StartAsync(environment, ClientSize);
+            cdp = await DevTools.StartAsync(environment, RectangleToScreen(ClientRectangle));
             var core = new CoreWebView2(environment, cdp, ui);
             await core.StartAsync();
             CoreWebView2 = core;
-            core.Resize(ClientSize);
+            var form = FindForm();
+            if (form != null)
+            {
+                form.Move += (s, e) => Place();
+                form.Resize += (s, e) => Place();
+                form.VisibleChanged += (s, e) => Place();
+            }
+            Place();
+        }
+
+        /// <summary>The window over the control's place on the screen; minimized while the form is minimized or hidden.</summary>
+        private void Place()
+        {
+            var form = FindForm();
+            if (!IsDisposed) CoreWebView2?.Place(RectangleToScreen(ClientRectangle),
+                form != null && (form.WindowState == FormWindowState.Minimized || !form.Visible));
         }
 
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
-            CoreWebView2?.Resize(ClientSize);
+            Place();
         }
 
         protected override void Dispose(bool disposing)
