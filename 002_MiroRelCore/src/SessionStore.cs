@@ -37,7 +37,7 @@ namespace MiroRel.Core
         {
             lastKey = data.Server;
             data.SavedUtc = DateTime.UtcNow;
-            var all = ReadAll();
+            var all = ReadAll(true);
             all[data.Server] = new Dictionary<string, object>
             {
                 ["session"] = data.Session, ["name"] = data.Name, ["email"] = data.Email, ["saved"] = data.SavedUtc.ToString("o")
@@ -47,10 +47,10 @@ namespace MiroRel.Core
 
         public void Delete()
         {
-            var all = ReadAll();
-            if (lastKey == null || !all.Remove(lastKey) && all.Count > 0) return;
             try
             {
+                var all = ReadAll(true);
+                if (lastKey == null || !all.Remove(lastKey) && all.Count > 0) return;
                 if (all.Count == 0) File.Delete(path);
                 else Write(all);
             }
@@ -60,7 +60,9 @@ namespace MiroRel.Core
             }
         }
 
-        private Dictionary<string, object> ReadAll()
+        /// <summary>Antes de escribir (forWrite), un session.bin que no se puede leer ahora mismo no pasa por vacío:
+        /// se pisarían las sesiones de los demás servidores.</summary>
+        private Dictionary<string, object> ReadAll(bool forWrite = false)
         {
             try
             {
@@ -71,7 +73,7 @@ namespace MiroRel.Core
                     if (o != null) return o;
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is CryptographicException)
+            catch (Exception ex) when (ex is CryptographicException || !forWrite && (ex is IOException || ex is UnauthorizedAccessException))
             {
                 Log.Warn("session.bin no se pudo leer: " + ex.Message);
             }

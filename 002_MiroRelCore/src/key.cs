@@ -211,7 +211,7 @@ public sealed class ApiClient : IDisposable
             string text;
             try
             {
-                text = await ReadCappedAsync(resp.Content, MaxReplyBytes).ConfigureAwait(false);
+                text = await ReadCappedAsync(resp.Content, MaxReplyBytes, http.Timeout, ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (!(ex is OperationCanceledException) || !ct.IsCancellationRequested)
             {
@@ -263,19 +263,31 @@ public sealed class ApiClient : IDisposable
         }
     }
 
-    /// <summary>Lee el cuerpo entero, con un tope duro.</summary>
-    private static async Task<string> ReadCappedAsync(HttpContent content, int cap)
+    /// <summary>Lee el cuerpo entero, con un tope duro. El plazo del cliente acaba en las cabeceras
+    /// (ResponseHeadersRead): el cuerpo tiene el suyo, y ct o el plazo cierran el flujo a mitad.</summary>
+    private static async Task<string> ReadCappedAsync(HttpContent content, int cap, TimeSpan timeout, CancellationToken ct)
     {
+        using (var cts = CancellationTokenSource.CreateLinkedTokenSource(ct))
         using (var stream = await content.ReadAsStreamAsync().ConfigureAwait(false))
+        using (cts.Token.Register(stream.Dispose))
         using (var ms = new MemoryStream())
         {
+            cts.CancelAfter(timeout);
             var buf = new byte[16 * 1024];
             int n;
-            while ((n = await stream.ReadAsync(buf, 0, buf.Length).ConfigureAwait(false)) > 0)
+            try
             {
-                if (ms.Length + n > cap)
-                    throw new InvalidDataException("respuesta demasiado grande");
-                ms.Write(buf, 0, n);
+                while ((n = await stream.ReadAsync(buf, 0, buf.Length, cts.Token).ConfigureAwait(false)) > 0)
+                {
+                    if (ms.Length + n > cap)
+                        throw new InvalidDataException("respuesta demasiado grande");
+                    ms.Write(buf, 0, n);
+                }
+            }
+            catch (Exception) when (cts.IsCancellationRequested)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new TaskCanceledException("la respuesta no terminó a tiempo");
             }
             return Encoding.UTF8.GetString(ms.ToArray());
         }
@@ -303,7 +315,7 @@ public sealed class ApiClient : IDisposable
                 var f = new ManifestFetch { Status = (int)resp.StatusCode };
                 f.ETag = resp.Headers.ETag == null ? null : resp.Headers.ETag.ToString();
                 if (resp.StatusCode == HttpStatusCode.OK)
-                    f.Body = await ReadCappedAsync(resp.Content, 16 * 1024 * 1024).ConfigureAwait(false); // tope rígido del manifiesto
+                    f.Body = await ReadCappedAsync(resp.Content, 16 * 1024 * 1024, http.Timeout, ct).ConfigureAwait(false); // tope rígido del manifiesto
                 return f;
             }
         }

@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using MiroRel.Core;
 using Xunit;
@@ -61,6 +66,27 @@ namespace MiroRel.Tests
             Assert.Equal("network", offline["error"]);
             Assert.Equal("ana@example.com", offline["email_hint"]);
             Assert.NotNull(store.Load("http://127.0.0.1:5099"));
+
+            // A server that sends its headers and then stalls: the client's time-out and the caller's cancellation still end the call.
+            var stall = new TcpListener(IPAddress.Loopback, 0);
+            stall.Start();
+            _ = Task.Run(async () =>
+            {
+                byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 99\r\n\r\n{");
+                while (true) await (await stall.AcceptTcpClientAsync()).GetStream().WriteAsync(head, 0, head.Length);
+            });
+            var stalled = new Uri("http://127.0.0.1:" + ((IPEndPoint)stall.LocalEndpoint).Port + "/");
+            store.Save(new SessionData { Server = stalled.GetLeftPart(UriPartial.Authority), Session = "old" });
+            var slow = new LauncherController(new ApiClient(stalled, "1.0.4", null, TimeSpan.FromSeconds(1)), store).RestoreAsync();
+            Assert.Same(slow, await Task.WhenAny(slow, Task.Delay(20000)));
+            Assert.Equal("network", (await slow)["error"]);
+            using (var cts = new CancellationTokenSource(500))
+            {
+                var cancelled = new LauncherController(new ApiClient(stalled, "1.0.4"), store).RestoreAsync(cts.Token);
+                Assert.Same(cancelled, await Task.WhenAny(cancelled, Task.Delay(20000)));
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+            }
+            stall.Stop();
 
             server.Down = false;
             var refused = await new LauncherController(server.Client(), store).RestoreAsync();
