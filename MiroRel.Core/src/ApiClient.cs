@@ -27,7 +27,7 @@ public sealed class ApiResult
 
     public static ApiResult Fail(int status, string error, string message)
     {
-        return new MiroRel.Core.ApiResult { Ok = false, Status = status, Error = error, Message = message };
+        return new ApiResult { Ok = false, Status = status, Error = error, Message = message };
     }
 }
 

@@ -65,14 +65,14 @@ namespace MiroRel.Core
         public static bool IsValidPartyMode(object v)
         {
             var s = v as string;
-            return s != null && System.Array.IndexOf(PartyModes, s) >= 0;
+            return s != null && Array.IndexOf(PartyModes, s) >= 0;
         }
 
         /// <summary>Is this a valid frame-rate cap?</summary>
         public static bool IsValidFpsLimit(object v)
         {
             var s = v as string;
-            return s != null && System.Array.IndexOf(FpsLimits, s) >= 0;
+            return s != null && Array.IndexOf(FpsLimits, s) >= 0;
         }
 
         private static string[] BuildKeyNames()

@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using MiroRel.Core;
 
 namespace MiroRel.Core
 {
@@ -86,7 +85,7 @@ namespace MiroRel.Core
             else
             {
                 if (fetched.Status == 0) throw new UpdateException(Texts.Network, "offline");
-                throw new UpdateException(I18n.T("native.manifest_http", ("status", (object)fetched.Status)), "server");
+                throw new UpdateException(I18n.T("native.manifest_http", ("status", fetched.Status)), "server");
             }
 
             UpdateManifest manifest;
@@ -122,7 +121,7 @@ namespace MiroRel.Core
             if (wanted == "standard") return std;
             if (std == null || !std.Tiers.TryGetValue(wanted, out TierEntry entry))
             {
-                throw new UpdateException(I18n.T("native.quality_unavailable", ("tier", (object)Tiers.Name(wanted))), "unavailable");
+                throw new UpdateException(I18n.T("native.quality_unavailable", ("tier", Tiers.Name(wanted))), "unavailable");
             }
 
             string path = TierCachePath(wanted);
@@ -156,9 +155,9 @@ namespace MiroRel.Core
                 {
                     // The server retired this tier: forget the manifest kept for it this session.
                     lock (tierLock) { tierManifests.Remove(wanted); }
-                    throw new UpdateException(I18n.T("native.quality_unavailable", ("tier", (object)Tiers.Name(wanted))), "unavailable");
+                    throw new UpdateException(I18n.T("native.quality_unavailable", ("tier", Tiers.Name(wanted))), "unavailable");
                 }
-                throw new UpdateException(I18n.T("native.manifest_http", ("status", (object)fetched.Status)), "server");
+                throw new UpdateException(I18n.T("native.manifest_http", ("status", fetched.Status)), "server");
             }
 
             UpdateManifest manifest;
@@ -387,7 +386,7 @@ namespace MiroRel.Core
                 if (outcome.LauncherTooOld)
                 {
                     outcome.Kind = UpdateKind.Failed;
-                    outcome.Message = I18n.T("native.install_failed", ("version", (object)rel.Version), ("own", (object)ownVersion));
+                    outcome.Message = I18n.T("native.install_failed", ("version", rel.Version), ("own", ownVersion));
                     outcome.FailureKind = "too_old";
                     outcome.RequiredVersion = rel.MinVersion;
                     return outcome;
@@ -410,7 +409,7 @@ namespace MiroRel.Core
                     if (outcome.LauncherTooOld)
                     {
                         outcome.Kind = UpdateKind.Failed;
-                        outcome.Message = ours ? ex.Message : I18n.T("native.launcher_download_failed", ("reason", (object)ex.Message));
+                        outcome.Message = ours ? ex.Message : I18n.T("native.launcher_download_failed", ("reason", ex.Message));
                         outcome.FailureKind = ours ? InstallerFileKind : "too_old";
                         outcome.DownloadFailed = !ours;
                         outcome.RequiredVersion = rel.MinVersion;
@@ -502,7 +501,7 @@ namespace MiroRel.Core
                     outcome.Kind = UpdateKind.Failed;
                     outcome.FailureKind = "unavailable";
                     outcome.TierUnavailable = wanted;
-                    outcome.Message = I18n.T("native.quality_unavailable", ("tier", (object)Tiers.Name(wanted)));
+                    outcome.Message = I18n.T("native.quality_unavailable", ("tier", Tiers.Name(wanted)));
                     return outcome;
                 }
                 Note(outcome, c);
@@ -635,7 +634,7 @@ namespace MiroRel.Core
             {
                 Log.Error("actualización del juego", ex);
                 outcome.Kind = UpdateKind.Failed;
-                outcome.Message = I18n.T("native.disk_save", ("reason", (object)ex.Message));
+                outcome.Message = I18n.T("native.disk_save", ("reason", ex.Message));
                 outcome.FailureKind = "disk";
                 return outcome;
             }

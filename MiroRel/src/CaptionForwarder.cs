@@ -21,13 +21,13 @@ namespace MiroRel {
         }
 
         protected override void WndProc(ref Message m) {
-            bool toCaption = (int)(long)(IntPtr)m.WParam == Constants.HTCAPTION;
+            bool toCaption = (int)(long)m.WParam == Constants.HTCAPTION;
             switch (m.Msg) {
             case Constants.WM_NCLBUTTONDOWN:
-                if (Native.IsSizingHit((int)(long)(IntPtr)m.WParam)) {
+                if (Native.IsSizingHit((int)(long)m.WParam)) {
                     if (!Native.QuietMode
                         && (Control.MouseButtons & MouseButtons.Left) != 0 && form.CanResize) {
-                        Native.ForwardPress(form.Handle, (int)(long)(IntPtr)m.WParam, m.LParam);
+                        Native.ForwardPress(form.Handle, (int)(long)m.WParam, m.LParam);
                     }
                     m.Result = IntPtr.Zero;
                     return;
@@ -35,7 +35,7 @@ namespace MiroRel {
                 if (toCaption) {
                     Presses++;
                     // Only a press on a restored window is forwarded.
-                    if (!Native.QuietMode && (Control.MouseButtons & MouseButtons.Left) != 0 && form.WindowState == System.Windows.Forms.FormWindowState.Normal) {
+                    if (!Native.QuietMode && (Control.MouseButtons & MouseButtons.Left) != 0 && form.WindowState == FormWindowState.Normal) {
                         Native.ForwardCaptionPress(form.Handle, m.LParam);
                     }
                     m.Result = IntPtr.Zero; // suppress the child's default caption handling
