@@ -21,7 +21,7 @@ namespace MiroRel.Core
         {
             if (length < 43 || length > 128) throw new ArgumentOutOfRangeException(nameof(length));
             var sb = new StringBuilder(length);
-            var C = Unreserved; int n = C.Length; // 66
+            int n = Unreserved.Length; // 66
             var bag = new byte[length];
             using (var rng = RandomNumberGenerator.Create())
                 while (sb.Length < length)
@@ -30,7 +30,7 @@ namespace MiroRel.Core
                     foreach (var b in bag)
                         if (b < n * 3)
                         {
-                            sb.Append(C[b % n]);
+                            sb.Append(Unreserved[b % n]);
                             if (sb.Length == length) break;
                         }
                 }
@@ -214,7 +214,7 @@ namespace MiroRel.Core
 
         private static string Page(string title, string text)
         {
-            return "<!doctype html><html lang=\"" + I18n.Language + "\"><head><meta charset=\"utf-8\"><title>Buddy Rush Adventure</title><style>body{background:#0b0f19;color:#f8e7c0;font-family:'Segoe UI',sans-serif;display:flex;align-items:center;justify-content:center;height:100vh;margin:0}div{text-align:center}h1{color:#fbbf24;font-size:28px}p{color:#cbd5e1}</style></head><body><div><h1>" +
+            return "<!doctype html><html lang=\"" + I18n.Language + "\"><head><meta charset=\"utf-8\"><title>Buddy Rush Adventure</title>" + PageStyle + "</head><body><div><h1>" +
                    WebUtility.HtmlEncode(title) + "</h1><p>" + WebUtility.HtmlEncode(text) + "</p></div></body></html>";
         }
     }
