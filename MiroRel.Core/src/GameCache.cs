@@ -298,7 +298,7 @@ namespace MiroRel.Core
             var hechos = new HashSet<string>(StringComparer.Ordinal);
             foreach (GameFile f in build.Files)
                 if (hechos.Add(f.Sha256)) todos.Add(f);
-            long total = todos.Sum(f => f.Size), hechos2 = 0;
+            long total = todos.Sum(f => f.Size), done = 0;
             long lastReport = 0;
             for (int i = 0; i < todos.Count; i++)
             {
@@ -311,7 +311,7 @@ namespace MiroRel.Core
                     progress?.Report(new SyncProgress
                     {
                         Phase = "repair", FileIndex = i + 1, FileCount = todos.Count,
-                        BytesDone = hechos2, BytesTotal = total, CurrentFile = f.Path
+                        BytesDone = done, BytesTotal = total, CurrentFile = f.Path
                     });
                 }
                 string ruta = ObjectPath(f.Sha256);
@@ -319,7 +319,7 @@ namespace MiroRel.Core
                 bool ok = info.Exists && info.Length == f.Size && Hashing.FixedTimeEquals(Hashing.Sha256File(ruta), f.Sha256);
                 if (!ok) { TryDelete(ruta); res.Bad.Add(f.Path); }
                 res.Checked++;
-                hechos2 += f.Size;
+                done += f.Size;
             }
             progress?.Report(new SyncProgress { Phase = "repair", FileIndex = todos.Count, FileCount = todos.Count, BytesDone = total, BytesTotal = total });
             return res;

@@ -77,8 +77,7 @@ namespace MiroRel.Core
             {
                 try
                 {
-                    var colección = Json.ParseObject(File.ReadAllText(appsettings, System.Text.Encoding.UTF8));
-                    c.ApplyFile(colección);
+                    c.ApplyFile(Json.ParseObject(File.ReadAllText(appsettings, System.Text.Encoding.UTF8)));
                 }
                 catch (Exception e)
                 {

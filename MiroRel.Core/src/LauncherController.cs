@@ -290,10 +290,10 @@ namespace MiroRel.Core
             {
                 return Fail("no_pending", I18n.T("native.no_pending_reset"));
             }
-            var pad = ValidateCode(code) ?? ValidatePassword(password);
-            if (pad != null)
+            var inputError = ValidateCode(code) ?? ValidatePassword(password);
+            if (inputError != null)
             {
-                return Fail("bad_input", pad);
+                return Fail("bad_input", inputError);
             }
             var r = await api.ResetFinishAsync(resetPending, code.Trim(), password, ct).ConfigureAwait(false);
             if (!r.Ok)
@@ -483,14 +483,14 @@ namespace MiroRel.Core
                     ["level"] = JsonExt.Long(c, "level", 0L), ["max_level"] = JsonExt.Long(c, "max_level", 0L),
                     ["costume_id"] = JsonExt.Long(c, "costume_id", 0L)
                 }).ToList();
-            var out0 = Ok(new Dictionary<string, object> { ["account"] = account, ["characters"] = characters });
+            var result = Ok(new Dictionary<string, object> { ["account"] = account, ["characters"] = characters });
             object ban;
             r.Data.TryGetValue("banned", out ban);
             if (ban is bool ? (bool)ban : ban != null)
             {
-                out0["banned"] = ban;
+                result["banned"] = ban;
             }
-            return out0;
+            return result;
         }
 
         public async Task<Dictionary<string, object>> ChannelsAsync(CancellationToken ct = default(CancellationToken))
