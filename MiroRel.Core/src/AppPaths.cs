@@ -121,7 +121,7 @@ public sealed class AppPaths
     }
 
     /// <summary>
-    /// Migración de %LocalAppData%\BuddyRushLegends a la carpeta de datos. Se mueve entera, si la
+    /// Migración de %LocalAppData%\RensaTro (LegacyFolderName) a la carpeta de datos. Se mueve entera, si la
     /// vieja existe y la nueva todavía no.
     /// </summary>
     /// <returns>

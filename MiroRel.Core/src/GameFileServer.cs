@@ -84,8 +84,8 @@ namespace MiroRel.Core
                 Log.Info("caché: " + rel + " de la build " + GameCache.Short(owner.Build) + " (" + Tiers.OrStandard(owner.Tier) + "), la que cargaba la página al cambiar la calidad");
             }
 
-            string path, encoding;
-            MimeTypes.ForPath(rel, out path, out encoding);
+            string contentType, encoding;
+            MimeTypes.ForPath(rel, out contentType, out encoding);
             if (encoding == "br")
             {
                 // Brotli no se descomprime aquí: esos archivos van por la red.
@@ -116,7 +116,7 @@ namespace MiroRel.Core
                 return null;
             }
 
-            string headers = "Content-Type: " + path + "\r\nCache-Control: no-store\r\nX-BRL-Cache: hit";
+            string headers = "Content-Type: " + contentType + "\r\nCache-Control: no-store\r\nX-BRL-Cache: hit";
             var resp = new CachedResponse { RelPath = rel, Build = owner.Build };
             Stream body = file;
             if (encoding == "gzip")

@@ -149,9 +149,9 @@ namespace MiroRel.Core
         private static readonly Regex SixDigits = new Regex("^[0-9]{6}$");
 
         /// <summary>Nombre de juego válido: letras, dígitos y guion bajo, de 3 a 16.</summary>
-        private static readonly Regex LoginName = new Regex("^[A-Za-z0-9_]{3,16}$");
+        private static readonly Regex GameName = new Regex("^[A-Za-z0-9_]{3,16}$");
 
-        public static bool IsValidName(string name) { return name != null && LoginName.IsMatch(name); }
+        public static bool IsValidName(string name) { return name != null && GameName.IsMatch(name); }
 
         public static bool LooksLikeEmail(string s)
         {
